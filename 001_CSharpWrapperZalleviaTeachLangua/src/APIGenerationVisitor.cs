@@ -83,9 +83,7 @@ namespace CSharpWrapperZalleviaTeachLanguage
 	    {
             apiSourceText += "FUNCTION EXTERN ";
             resolveSignature(function.signature);
-            // No newline is added here, so the next entry starts on the same line unless it begins
-            // with its own break.
-            apiSourceText += "END_FUNCTION";
+            apiSourceText += "END_FUNCTION\n";
         }
 
 	    public override void visitFtlGlobalVar(FtlGlobalVar globalVar)

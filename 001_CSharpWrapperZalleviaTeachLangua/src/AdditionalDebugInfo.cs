@@ -33,6 +33,12 @@ namespace CSharpWrapperZalleviaTeachLanguage
 		public List<CallListElement> callList { get; set; }
 	}
 
+	/// <summary>
+	/// One entry of a call list.
+	/// </summary>
+	public class CallListElement {
+	}
+
 	public class AdditionalDebugInfoSourceType : AdditionalDebugInfo {
 		public string typeName { get; set; }
 		public AdditionalDebugInfoSourceType() {

@@ -80,6 +80,14 @@ namespace CSharpWrapperZalleviaTeachLanguage
         }
     }
 
+    /// <summary>
+    /// An element of the tree that a visitor can visit.
+    /// </summary>
+    public abstract class FtlElement
+    {
+        internal abstract void accept(FtlVisitor visitor);
+    }
+
     public abstract class FtlType : FtlElement { }
     /// <summary>
     /// Subclasses override accept; a plain FtlBaseType reaches visitFtlBaseType.

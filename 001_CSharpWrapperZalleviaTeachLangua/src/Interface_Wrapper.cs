@@ -23,6 +23,35 @@ namespace CSharpWrapperZalleviaTeachLanguage
 
 
     /// <summary>
+    /// An API source; global variables in it are an error unless has_var_global_allowed is set.
+    /// </summary>
+    public class api
+    {
+        public string api_filename { get; set; }
+        public string api_source { get; set; }
+        public bool has_var_global_allowed { get; set; }
+    }
+
+    /// <summary>
+    /// A program: its variable source and its statement source, both handed in under its name.
+    /// </summary>
+    public class program
+    {
+        public string name { get; set; }
+        public string stmtSource { get; set; }
+        public string varSource { get; set; }
+    }
+
+    /// <summary>
+    /// A declared variable and the name of its type, such as "INT" or "ARRAY[1..3] OF REAL".
+    /// </summary>
+    public class FtlVar
+    {
+        public string name { get; set; }
+        public string type { get; set; }
+    }
+
+    /// <summary>
     /// Tags for the arguments attached to a log entry; FTL_LOG_ARG_END stays 0 and marks that no
     /// argument follows.
     /// </summary>

@@ -1,3 +1,4 @@
+using Microsoft.Extensions.Logging;
 using OmniSharp.Extensions.LanguageServer.Server;
 
 namespace FTLLanguageServer

@@ -379,7 +379,7 @@ namespace FTLLanguageServer
                 // built from the parent folder. All other errors are resolved against the project
                 // folder itself.
                 if (currentFile.ParentDirectory.Contains(".tt") &&
-                    singleError.filetype == CSharpWrapperZalleviaTeachLanguage.filetype.TIP)
+                    singleError.filetype == CSharpWrapperZalleviaTeachLanguage.filetype.FILETYPE_PROGRAM_STMTS)
                 {
                     var diriro = new DirectoryInfo(currentFile.ParentDirectory);
                     // This reassigns parentDir. It is harmless here only because parentDir is no
