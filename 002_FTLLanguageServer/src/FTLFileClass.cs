@@ -1,8 +1,8 @@
 namespace FTLLanguageServer
 {
     /// <summary>
-    /// Splits a backslash path into directory, base name and type. Example: "c:\p\a.tip" gives
-    /// directory "c:\p\", name "a", type TIP.
+    /// Splits a path at this system's separator into directory, base name and type. Example:
+    /// "c:\p\a.tip" gives directory "c:\p\", name "a", type TIP.
     /// </summary>
     internal class FTLFileClass
     {
@@ -17,8 +17,8 @@ namespace FTLLanguageServer
         {
             SourceCode = sourceCode;
             int extensionstart = documentPath.LastIndexOf(".");
-            // LastIndexOf returns -1 when there is no backslash, so this is 0 and never -1.
-            int filenamestart = documentPath.LastIndexOf("\\") + 1;
+            // LastIndexOf returns -1 when there is no separator, so this is 0 and never -1.
+            int filenamestart = documentPath.LastIndexOf(Path.DirectorySeparatorChar) + 1;
             ParentDirectory = documentPath.Substring(0, filenamestart);
             if (filenamestart == -1)
             {

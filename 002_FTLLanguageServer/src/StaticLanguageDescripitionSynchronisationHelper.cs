@@ -16,11 +16,11 @@ class StaticLanguageDescripitionSynchronisationHelper
 
         FTLCallbackHandler callhandler = new FTLCallbackHandler(_logger);
 
-        string apiPath = ExtensionClientConfig.ExtensionPath + "\\" + "Server" + "\\" + "api";
+        string apiPath = ExtensionClientConfig.ExtensionPath + Path.DirectorySeparatorChar + "Server" + Path.DirectorySeparatorChar + "api";
 
-        string apicontent = System.IO.File.ReadAllText(apiPath+ "\\" + "default.api");
+        string apicontent = System.IO.File.ReadAllText(apiPath+ Path.DirectorySeparatorChar + "default.api");
 
-        string apicontent2 = System.IO.File.ReadAllText(apiPath + "\\" + "robotics.api");
+        string apicontent2 = System.IO.File.ReadAllText(apiPath + Path.DirectorySeparatorChar + "robotics.api");
 
         // init resulting unit tree
         List<FtlTree> tree = new List<FtlTree>();
@@ -100,11 +100,11 @@ class StaticLanguageDescripitionSynchronisationHelper
         classRegexExpression = classRegexExpression.Substring(0, classRegexExpression.Length - 1) + ")";
         methodRegexExpression = methodRegexExpression.Substring(0, methodRegexExpression.Length - 1) + ")";
 
-        string functionsPath2 = ExtensionClientConfig.ExtensionPath + "\\" + "syntaxes" + "\\" + "ftlTokens.json";
+        string functionsPath2 = ExtensionClientConfig.ExtensionPath + Path.DirectorySeparatorChar + "syntaxes" + Path.DirectorySeparatorChar + "ftlTokens.json";
 
         dynamic jObject = JsonConvert.DeserializeObject(System.IO.File.ReadAllText(functionsPath2));
 
-        string functionsPath = ExtensionClientConfig.ExtensionPath + "\\" + "syntaxes" + "\\" + "ftl.tmLanguage.json";
+        string functionsPath = ExtensionClientConfig.ExtensionPath + Path.DirectorySeparatorChar + "syntaxes" + Path.DirectorySeparatorChar + "ftl.tmLanguage.json";
 
         dynamic jObi = JsonConvert.DeserializeObject(System.IO.File.ReadAllText(functionsPath));
 

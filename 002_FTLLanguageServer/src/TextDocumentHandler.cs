@@ -219,7 +219,7 @@ namespace FTLLanguageServer
             {
                 // ParentDirectory is joined directly with the file name, with no separator, so it
                 // is expected to end with a path separator already. The parent-folder lookups, by
-                // contrast, add "\\" explicitly.
+                // contrast, add the separator explicitly.
                 if (sourceVault.ContainsKey(currentFile.ParentDirectory + "_globalvars.tid"))
                 {
                     projectVarFile = sourceVault[currentFile.ParentDirectory + "_globalvars.tid"].SourceCode;
@@ -228,10 +228,10 @@ namespace FTLLanguageServer
             var globalVarFile = "";
             if (!isOldKindProject)
             {
-                _logger.LogWarning("FTL Project Global Var file: " + parentDir + "\\_globalvars.tid");
-                if (sourceVault.ContainsKey(parentDir + "\\_globalvars.tid"))
+                _logger.LogWarning("FTL Project Global Var file: " + parentDir + Path.DirectorySeparatorChar + "_globalvars.tid");
+                if (sourceVault.ContainsKey(parentDir + Path.DirectorySeparatorChar + "_globalvars.tid"))
                 {
-                    globalVarFile = sourceVault[parentDir + "\\_globalvars.tid"].SourceCode;
+                    globalVarFile = sourceVault[parentDir + Path.DirectorySeparatorChar + "_globalvars.tid"].SourceCode;
                 }
             }
             else
@@ -250,9 +250,9 @@ namespace FTLLanguageServer
             string systemVarFile = "";
             if (!isOldKindProject)
             {
-                if (sourceVault.ContainsKey(parentDir + "\\systemVars.api"))
+                if (sourceVault.ContainsKey(parentDir + Path.DirectorySeparatorChar + "systemVars.api"))
                 {
-                    systemVarFile = sourceVault[parentDir + "\\systemVars.api"].SourceCode;
+                    systemVarFile = sourceVault[parentDir + Path.DirectorySeparatorChar + "systemVars.api"].SourceCode;
                 }
             }
             else
@@ -308,9 +308,9 @@ namespace FTLLanguageServer
             //load API
 
             string apiSource = "";
-            if (sourceVault.ContainsKey(ftlApiFile + "\\ftl.api") && !isOldKindProject)
+            if (sourceVault.ContainsKey(ftlApiFile + Path.DirectorySeparatorChar + "ftl.api") && !isOldKindProject)
             {
-                apiSource = sourceVault[ftlApiFile + "\\ftl.api"]
+                apiSource = sourceVault[ftlApiFile + Path.DirectorySeparatorChar + "ftl.api"]
                     .SourceCode;
             }
             else if (sourceVault.ContainsKey(currentFile.ParentDirectory + "ftl.api") &
@@ -326,8 +326,8 @@ namespace FTLLanguageServer
                 // the end of the first file does not run into the start of the second.
                 String[] apiFiles =
                 {
-                    ExtensionClientConfig.ExtensionPath+ "\\Server\\api\\default.api",
-                    ExtensionClientConfig.ExtensionPath + "\\Server\\api\\robotics.api"
+                    Path.Combine(ExtensionClientConfig.ExtensionPath, "Server", "api", "default.api"),
+                    Path.Combine(ExtensionClientConfig.ExtensionPath, "Server", "api", "robotics.api")
                 };
                 apiSource = File.ReadAllText(apiFiles[0]);
                 var rob = File.ReadAllText(apiFiles[1]);
@@ -385,7 +385,7 @@ namespace FTLLanguageServer
                     // This reassigns parentDir. It is harmless here only because parentDir is no
                     // longer used for lookups after validation.
                     parentDir = diriro.Parent.FullName;
-                    newUri = new Uri(FileUriConverter.convertDocumentPath(parentDir + '\\' + singleError.errorFile));
+                    newUri = new Uri(FileUriConverter.convertDocumentPath(parentDir + Path.DirectorySeparatorChar + singleError.errorFile));
                 }
                 else
                 {
