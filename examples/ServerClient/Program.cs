@@ -9,7 +9,7 @@ string tip = Path.Combine(folder, "workspace", "project", "main.tip");
 string text = File.ReadAllText(tip);
 string uri = new Uri(tip).AbsoluteUri;
 
-using LspClient client = new LspClient(Path.Combine(folder, "extension"));
+LspClient client = new LspClient(Path.Combine(folder, "extension"));
 
 void printDiagnostics(string after)
 {
@@ -45,3 +45,6 @@ printDiagnostics("the fix");
 
 client.notify("textDocument/didClose", new { textDocument = new { uri } });
 printDiagnostics("close");
+
+client.Dispose();
+Directory.Delete(folder, true);

@@ -21,6 +21,7 @@ namespace FTL.Tests
         public void Dispose()
         {
             client.Dispose();
+            Directory.Delete(folder, true);
         }
 
         string file(string name) => Path.Combine(folder, "workspace", "project", name);
