@@ -152,7 +152,7 @@ namespace CSharpWrapperZalleviaTeachLanguage
         private string generateFTLTypeDesc(FtlType type)
         {
             string dataTypeName = "";
-            // Aliases, enums and ranges are not matched here and give an empty string.
+            // Aliases, enums, ranges and classes are base types and give their own name.
             if (type is FtlBaseType baseType)
             {
                 dataTypeName = baseType.name;

@@ -121,9 +121,8 @@ namespace CSharpWrapperZalleviaTeachLanguage
                 path = "/" + nodes[guid].name + path;
             }
             // Braces are doubled because of String.Format; "{{{5}}}" yields the type GUID wrapped
-            // in literal braces. Values are not escaped, so a name with XML special characters is
-            // written as is.
-            var input = String.Format("    <!-- {0} -->\r\n    <Single Type='{{6198ad31-4b98-445c-927f-3258a0e82fe3}}' Method='IArchivable'>\r\n     <Single Name='IsRoot' Type='bool'>{1}</Single>\r\n     <Single Name='MetaObject' Type='{{81297157-7ec9-45ce-845e-84cab2b88ade}}' Method='IArchivable'>\r\n      <Single Name='Guid' Type='System.Guid'>{2}</Single>\r\n      <Single Name='ParentGuid' Type='System.Guid'>{3}</Single>\r\n      <Single Name='Name' Type='string'>{4}</Single>\r\n      <Single Name='TypeGuid' Type='System.Guid'>{5}</Single>\r\n     </Single>\r\n     <Single Name='ParentSVNodeGuid' Type='System.Guid'>{3}</Single>\r\n     <Single Name='Object' Type='{{{5}}}' Method='IArchivable'>\r\n", path, parent.guid == Guid.Empty, item.guid, parent.guid, name, typeGUID);
+            // in literal braces. The name is escaped like the text lines.
+            var input = String.Format("    <!-- {0} -->\r\n    <Single Type='{{6198ad31-4b98-445c-927f-3258a0e82fe3}}' Method='IArchivable'>\r\n     <Single Name='IsRoot' Type='bool'>{1}</Single>\r\n     <Single Name='MetaObject' Type='{{81297157-7ec9-45ce-845e-84cab2b88ade}}' Method='IArchivable'>\r\n      <Single Name='Guid' Type='System.Guid'>{2}</Single>\r\n      <Single Name='ParentGuid' Type='System.Guid'>{3}</Single>\r\n      <Single Name='Name' Type='string'>{4}</Single>\r\n      <Single Name='TypeGuid' Type='System.Guid'>{5}</Single>\r\n     </Single>\r\n     <Single Name='ParentSVNodeGuid' Type='System.Guid'>{3}</Single>\r\n     <Single Name='Object' Type='{{{5}}}' Method='IArchivable'>\r\n", path, parent.guid == Guid.Empty, item.guid, parent.guid, escape(name), typeGUID);
             write(input);
             return item.guid;
         }

@@ -63,9 +63,9 @@ namespace CSharpWrapperZalleviaTeachLanguage
             // The length must count CRLF endings, because the CODESYS string holds $R$N, which is
             // two characters per break; for example "a\nb" counts as 4.
             string api_text_LEN = Regex.Replace(api_text, @"(\n\r?)|(\r\n?)", "\r\n");
-            // Every kind of line break becomes the escape pair $R$N so that the API text fits in
-            // one single-quoted literal.
-            api_text = Regex.Replace(api_text, @"(\n\r?)|(\r\n?)", @"$R$N");
+            // A dollar sign is doubled, and every kind of line break becomes the escape pair $R$N
+            // so that the API text fits in one single-quoted literal.
+            api_text = Regex.Replace(api_text.Replace("$", "$$"), @"(\n\r?)|(\r\n?)", @"$R$N");
 
             // create a GVL for APIs
             string api_txt = "";
@@ -542,10 +542,11 @@ namespace CSharpWrapperZalleviaTeachLanguage
             }
             
             classDut += "TYPE " + className + " ";
-            // With EXTENDS, the base struct already holds CLASSID_ and the inherited fields, but
-            // the loop below still adds them again.
+            // With EXTENDS, the base struct already holds CLASSID_ and the inherited fields, so
+            // the loop below adds only this class's own fields.
             if (astclass.baseclass != null && this.development_True) {
                 classDut += "EXTENDS " + astclass.baseclass.name + "_CLASS_ : STRUCT" + lineBreak;
+                classInheritence = new Stack<FtlClass>(new[] { astclass });
             } else {
                 classDut += ": STRUCT" + lineBreak;
                 classDut += "    CLASSID_ : " + rootClass.name + "_CLASSID_;" + lineBreak;

@@ -12,7 +12,7 @@ namespace CSharpWrapperZalleviaTeachLanguage
             string version = getFTLVersion();
             string fileversion = typeof(FTL_Info).Assembly.GetCustomAttribute<AssemblyFileVersionAttribute>().Version;
             var ftlVersion = version.Split('.');
-            var versionInAttribute = fileversion.IndexOf(ftlVersion[0] + "." + ftlVersion[1]);
+            var versionInAttribute = fileversion.IndexOf(ftlVersion[0] + "." + ftlVersion[1] + ".");
             return versionInAttribute == 0;
         }
         public static string getFTLVersion()

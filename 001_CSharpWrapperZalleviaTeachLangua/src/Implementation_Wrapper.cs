@@ -93,13 +93,13 @@ namespace CSharpWrapperZalleviaTeachLanguage
         }
 
         /// <summary>
-        /// Reads the string literal of API_ out of the GVL text; it ends at the first quote that is
-        /// not escaped as $'.
+        /// Reads the string literal of API_ out of the GVL text and undoes its $ escapes; it ends at
+        /// the first quote that is not escaped as $'.
         /// </summary>
         public string getApiOfCODESYSGvl(string codesysGvl)
         {
-            Match literal = Regex.Match(codesysGvl, @"API_\s*:\s*STRING\(API_LEN_\)\s*:=\s*'((?:\$'|[^'])*)'");
-            return literal.Groups[1].Value.Replace("$R$N", "\n").Replace("$'", "'");
+            Match literal = Regex.Match(codesysGvl, @"API_\s*:\s*STRING\(API_LEN_\)\s*:=\s*'((?:\$.|[^'$])*)'");
+            return Regex.Replace(literal.Groups[1].Value, @"\$(R\$N|.)", m => m.Groups[1].Value == "R$N" ? "\n" : m.Groups[1].Value);
         }
 
         private static int addApi(IntPtr ftl, api api)

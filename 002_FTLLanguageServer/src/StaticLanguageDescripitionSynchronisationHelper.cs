@@ -94,11 +94,10 @@ class StaticLanguageDescripitionSynchronisationHelper
         methodRegexExpression += meth + "|";
         }
 
-        // Drops the trailing "|" left by the loops; if a list is empty this removes the opening
-        // "(" instead, giving ")".
-        functionRegexExpression = functionRegexExpression.Substring(0, functionRegexExpression.Length - 1) + ")";
-        classRegexExpression = classRegexExpression.Substring(0, classRegexExpression.Length - 1) + ")";
-        methodRegexExpression = methodRegexExpression.Substring(0, methodRegexExpression.Length - 1) + ")";
+        // Drops the trailing "|" left by the loops; an empty list gives "()".
+        functionRegexExpression = functionRegexExpression.TrimEnd('|') + ")";
+        classRegexExpression = classRegexExpression.TrimEnd('|') + ")";
+        methodRegexExpression = methodRegexExpression.TrimEnd('|') + ")";
 
         string functionsPath2 = ExtensionClientConfig.ExtensionPath + Path.DirectorySeparatorChar + "syntaxes" + Path.DirectorySeparatorChar + "ftlTokens.json";
 

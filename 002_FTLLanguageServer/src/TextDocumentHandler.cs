@@ -86,6 +86,8 @@ namespace FTLLanguageServer
             if (File.Exists(documentPath))
             {
                 var fileClass = new FTLFileClass(documentPath, File.ReadAllText(documentPath));
+                // Unsaved edits are discarded with the tab, so the store goes back to the saved text.
+                SourceVault[documentPath].SourceCode = fileClass.SourceCode;
 
                 var isOpenInThisProject = true;
 
@@ -409,7 +411,7 @@ namespace FTLLanguageServer
                     Range = new OmniSharp.Extensions.LanguageServer.Protocol.Models.Range(singleError.errorLine,
                         singleError.errorColumn, singleError.errorLine, singleError.errorColumn),
                     Source = singleError.errorFile,
-                    Tags = new Container<DiagnosticTag>(new[] {DiagnosticTag.Unnecessary})
+                    Tags = new Container<DiagnosticTag>()
                 });
             }
 

@@ -39,6 +39,12 @@ namespace FTL.Tests
             client.sync(uri(name));
         }
 
+        void change(string name, string text)
+        {
+            client.notify("textDocument/didChange", new { textDocument = new { uri = uri(name), version = 2 }, contentChanges = new[] { new { text } } });
+            client.sync(uri(name));
+        }
+
         (int, int, string)[] diagnostics(string name) => client.diagnostics.GetValueOrDefault(file(name), new JsonArray())
             .Select(d => ((int)d["range"]["start"]["line"], (int)d["range"]["start"]["character"], (string)d["message"])).ToArray();
 
@@ -72,8 +78,7 @@ namespace FTL.Tests
             Assert.Equal((3, 4, "unknown identifier:\n - identifierInfo: \"cuont\"\n"), Assert.Single(diagnostics("main.tip")));
             Assert.Equal((3, 7, "syntax error:\n - expectedTokenType: \"COLON\"\n - gottenTokenType: \"IDENTIFIER\"\n"), Assert.Single(diagnostics("main.tid")));
 
-            client.notify("textDocument/didChange", new { textDocument = new { uri = uri("main.tip"), version = 2 }, contentChanges = new[] { new { text = text.Replace("cuont", "count") } } });
-            client.sync(uri("main.tip"));
+            change("main.tip", text.Replace("cuont", "count"));
             Assert.Empty(diagnostics("main.tip"));
             Assert.Single(diagnostics("main.tid"));
 
@@ -98,6 +103,14 @@ namespace FTL.Tests
             close("main.tid");
             Assert.Empty(diagnostics("main.tip"));
             Assert.Empty(diagnostics("main.tid"));
+
+            // a file closed without saving is checked as it is on disk again
+            open("main.tid");
+            change("main.tid", File.ReadAllText(file("main.tid")).Replace("broken INT;\n", ""));
+            Assert.Empty(diagnostics("main.tid"));
+            close("main.tid");
+            open("main.tip");
+            Assert.Single(diagnostics("main.tid"));
         }
 
         [Fact]

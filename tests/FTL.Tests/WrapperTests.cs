@@ -53,9 +53,9 @@ END_VAR
 
         static string sample() => File.ReadAllText("sample.api").Replace("\r\n", "\n");
 
-        // the text of the GVL that the export writes for API_
-        static string apiGvl(string export) => string.Join("\n", XDocument.Parse(export).Descendants("Single")
-            .First(e => (string)e.Attribute("Name") == "Name" && e.Value == "API_").Parent.Parent
+        // the text of the item that the export writes under a name, by default the API_ GVL
+        static string apiGvl(string export, string name = "API_") => string.Join("\n", XDocument.Parse(export).Descendants("Single")
+            .First(e => (string)e.Attribute("Name") == "Name" && e.Value == name).Parent.Parent
             .Descendants("Single").Where(e => (string)e.Attribute("Name") == "Text").Select(e => e.Value));
 
         [Fact]
@@ -154,6 +154,10 @@ END_VAR
                 "Axis", "Axis_CLASS_", "Axis_moveTo_METHOD_", "LinearAxis", "LinearAxis_CLASS_", "LinearAxis_home_METHOD_", "wait_FUNCTION_" }, names);
             Assert.Contains("mainAxis : LinearAxis;", export);
             Assert.Contains("LinearAxis := 2", export);
+            // in development mode a derived struct extends its base's struct and adds only its own fields
+            string derived = apiGvl(wrapper.getCODESYSString(errors.Add, apis(sample()), new Allocator_HGlobal(), true)[0], "LinearAxis_CLASS_");
+            Assert.StartsWith("TYPE LinearAxis_CLASS_ EXTENDS Axis_CLASS_ : STRUCT", derived);
+            Assert.Equal(new[] { "limits", "next" }, derived.Split('\n').Where(l => l.EndsWith(";")).Select(l => l.Trim().Split(' ')[0]));
         }
 
         [Fact]
