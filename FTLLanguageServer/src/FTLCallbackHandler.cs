@@ -53,62 +53,62 @@ namespace FTLLanguageServer
                 {
                     switch (errorLog.additionalDebugInfos[i].type)
                     {
-                        // Type 0 entries carry nothing to print.
-                        case ((LogArgT)0):
+                        // End entries carry nothing to print.
+                        case LogArgT.FTL_LOG_ARG_END:
                             continue;
-                        case ((LogArgT)5):
-                            AdditionalDebugInfoDestinationType tempItem5 = (AdditionalDebugInfoDestinationType)errorLog.additionalDebugInfos[i];
-                            debugInfoString += " - expectedDestinationType1: \"" + tempItem5.typeName + "\"\n";
+                        case LogArgT.FTL_LOG_ARG_DESTINATION_TYPE:
+                            AdditionalDebugInfoDestinationType destinationTypeInfo = (AdditionalDebugInfoDestinationType)errorLog.additionalDebugInfos[i];
+                            debugInfoString += " - expectedDestinationType1: \"" + destinationTypeInfo.typeName + "\"\n";
                             continue;
-                        case ((LogArgT)1):
-                            AdditionalDebugInfoExpectedTokenType tempItem1 = (AdditionalDebugInfoExpectedTokenType)errorLog.additionalDebugInfos[i];
+                        case LogArgT.FTL_LOG_ARG_EXPECTED_TOKEN_TYPE:
+                            AdditionalDebugInfoExpectedTokenType expectedTokenInfo = (AdditionalDebugInfoExpectedTokenType)errorLog.additionalDebugInfos[i];
                             // Token ids missing from the token map are skipped instead of throwing
                             // KeyNotFoundException.
-                            if (!MapTokenTypes.getInstance().tokens.ContainsKey((int)tempItem1.expectedToken))
+                            if (!MapTokenTypes.getInstance().tokens.ContainsKey((int)expectedTokenInfo.expectedToken))
                                 continue;
-                            debugInfoString += " - expectedTokenType: \"" + MapTokenTypes.getInstance().tokens[(int)tempItem1.expectedToken].ToString() + "\"\n";
+                            debugInfoString += " - expectedTokenType: \"" + MapTokenTypes.getInstance().tokens[(int)expectedTokenInfo.expectedToken].ToString() + "\"\n";
                             continue;
-                        case ((LogArgT)2):
-                            AdditionalDebugInfoGotTokenType tempItem2 = (AdditionalDebugInfoGotTokenType)errorLog.additionalDebugInfos[i];
-                            if (!MapTokenTypes.getInstance().tokens.ContainsKey((int)tempItem2.gottenToken))
+                        case LogArgT.FTL_LOG_ARG_GOT_TOKEN_TYPE:
+                            AdditionalDebugInfoGotTokenType gotTokenInfo = (AdditionalDebugInfoGotTokenType)errorLog.additionalDebugInfos[i];
+                            if (!MapTokenTypes.getInstance().tokens.ContainsKey((int)gotTokenInfo.gottenToken))
                                 continue;
-                            debugInfoString += " - gottenTokenType: \"" + MapTokenTypes.getInstance().tokens[(int)tempItem2.gottenToken].ToString() + "\"\n";
+                            debugInfoString += " - gottenTokenType: \"" + MapTokenTypes.getInstance().tokens[(int)gotTokenInfo.gottenToken].ToString() + "\"\n";
                             continue;
-                        case ((LogArgT)3):
-                            AdditionalDebugInfoIdentifier tempItem3 = (AdditionalDebugInfoIdentifier)errorLog.additionalDebugInfos[i];
-                            debugInfoString += " - identifierInfo: \"" + tempItem3.identifiername + "\"\n";
+                        case LogArgT.FTL_LOG_ARG_IDENTIFIER:
+                            AdditionalDebugInfoIdentifier identifierInfo = (AdditionalDebugInfoIdentifier)errorLog.additionalDebugInfos[i];
+                            debugInfoString += " - identifierInfo: \"" + identifierInfo.identifiername + "\"\n";
                             continue;
-                        case ((LogArgT)6):
-                            AdditionalDebugInfoArgLocation tempItem6 = (AdditionalDebugInfoArgLocation)errorLog.additionalDebugInfos[i];
-                            debugInfoString += " - expectedLocation: \"" + tempItem6.line.ToString() + ", " + tempItem6.column.ToString() + "\"\n";
+                        case LogArgT.FTL_LOG_ARG_LOCATION:
+                            AdditionalDebugInfoArgLocation locationInfo = (AdditionalDebugInfoArgLocation)errorLog.additionalDebugInfos[i];
+                            debugInfoString += " - expectedLocation: \"" + locationInfo.line.ToString() + ", " + locationInfo.column.ToString() + "\"\n";
                             continue;
-                        case ((LogArgT)4):
-                            AdditionalDebugInfoSourceType tempItem4 = (AdditionalDebugInfoSourceType)errorLog.additionalDebugInfos[i];
-                            debugInfoString += " - expectedSourceType: \"" + tempItem4.typeName + "\"\n";
+                        case LogArgT.FTL_LOG_ARG_SOURCE_TYPE:
+                            AdditionalDebugInfoSourceType sourceTypeInfo = (AdditionalDebugInfoSourceType)errorLog.additionalDebugInfos[i];
+                            debugInfoString += " - expectedSourceType: \"" + sourceTypeInfo.typeName + "\"\n";
                             continue;
                     }
                 }
-            // The file name depends on the file type. Types 2 and 5 both point to the shared
-            // global-variables file. Any unlisted type leaves the name empty.
+            // The file name depends on the file type. Project variables and project global variables
+            // both point to the shared global-variables file. Any unlisted type leaves the name empty.
             string currentFile = "";
             switch (errorLog.filetype)
             {
-                case ((filetype)1):
+                case filetype.FILETYPE_API:
                     currentFile = errorLog.filename;
                     break;
-                case ((filetype)4):
+                case filetype.FILETYPE_PROGRAM_STMTS:
                     currentFile = errorLog.filename + ".tip";
                     break;
-                case ((filetype)3):
+                case filetype.FILETYPE_PROGRAM_VAR:
                     currentFile = errorLog.filename + ".tid";
                     break;
-                case ((filetype)2):
+                case filetype.FILETYPE_PROJECT_VAR:
                     currentFile = "_globalvars.tid";
                     break;
-                case ((filetype)5):
+                case filetype.FILETYPE_PROJECT_GLOBAL_VARS:
                     currentFile = "_globalvars.tid";
                     break;
-                case ((filetype)0):
+                case filetype.NO_FILETYPE:
                     currentFile = "unknown Filetype";
                     break;
 
