@@ -357,16 +357,12 @@ namespace CSharpWrapperZalleviaTeachLanguage
 
         private string getCODESYSMethodName(FtlMethod method)
         {
-            string functionName = "";
-            functionName = method.owner.name + "_" + method.signature.name + "_METHOD_";
-            return functionName;
+            return method.owner.name + "_" + method.signature.name + "_METHOD_";
         }
         
         private string getCODESYSFunctionName(FtlFunction function)
         {
-            string functionName = "";
-            functionName = function.signature.name + "_FUNCTION_";
-            return functionName;
+            return function.signature.name + "_FUNCTION_";
         }
         
         private string getCODESYSTypeSpec(FtlType type)
@@ -390,13 +386,12 @@ namespace CSharpWrapperZalleviaTeachLanguage
             }
             else if (type is FtlReference referenceType)
             {
-                FtlType dereferencedType = null;
-                dereferencedType = referenceType;
+                FtlType dereferencedType = referenceType;
                 // All reference levels are collapsed, so a reference to a reference gives a single
                 // REFERENCE TO.
-                while (dereferencedType is FtlReference)
+                while (dereferencedType is FtlReference dereference)
                 {
-                    dereferencedType = ((FtlReference)dereferencedType).referencedType;
+                    dereferencedType = dereference.referencedType;
                 }
                 typeDecl = String.Format("REFERENCE TO {0}", getCODESYSTypeSpec(dereferencedType));
             }
@@ -564,8 +559,7 @@ namespace CSharpWrapperZalleviaTeachLanguage
             classDut += "END_TYPE";
 
             /* in sp8 type aliases initializing contents is invalid */
-            string classAliasDut = "";
-            classAliasDut = "{IF COMPILERVERSION(GE, '3.5.8.0')}{ELSE}" + lineBreak;
+            string classAliasDut = "{IF COMPILERVERSION(GE, '3.5.8.0')}{ELSE}" + lineBreak;
             classAliasDut += "{error 'Initialization of alias types is broken in Codesys versions lower than SP8. Please upgrade'}" + lineBreak;
             classAliasDut += "{END_IF}" + lineBreak;
 

@@ -95,9 +95,7 @@ namespace CSharpWrapperZalleviaTeachLanguage
 
                     // Advances to the next tuple using the managed layout size, which must match
                     // the native struct size.
-                    long newptr = (long)myLogArgTuples + Marshal.SizeOf(curArgs);
-
-                    myLogArgTuples = new IntPtr(newptr);
+                    myLogArgTuples += Marshal.SizeOf(curArgs);
 
                     if (myLogArgTuples == IntPtr.Zero)
                     {
