@@ -46,9 +46,9 @@ namespace FTLLanguageServer
             foreach (Object checkingObject in enumVarList)
             {
 
-                if (checkingObject is FtlEnum)
+                if (checkingObject is FtlEnum checkingEnum)
                 {
-                    foreach (FtlEnumValue enumValue in ((FtlEnum)checkingObject).enumvalues)
+                    foreach (FtlEnumValue enumValue in checkingEnum.enumvalues)
                     {
                         // Case-insensitive whole-word match. Names go into the pattern unescaped,
                         // so regex characters in a name change the pattern.
@@ -72,9 +72,8 @@ namespace FTLLanguageServer
                     }
                 }
 
-                if (checkingObject is FtlVar)
+                if (checkingObject is FtlVar checkingVar)
                 {
-                    FtlVar checkingVar = (FtlVar)checkingObject;
                     string toSearchFor = "(?<![\\w\\d])(?i)" + checkingVar.name + "(?![\\w\\d])";
                     if (request.Position.Line >= newFileContents.Length)
                     {
@@ -95,18 +94,16 @@ namespace FTLLanguageServer
 
             if (foundItem is not null)
             {
-                if (foundItem is FtlEnumValue)
+                if (foundItem is FtlEnumValue foundFtlEnumValue)
                 {
-                    var foundFtlEnumValue = (FtlEnumValue)foundItem;
                     myMarkupContent = new MarkupContent
                     {
                         Kind = MarkupKind.Markdown,
                         Value = "```ftl\r\n" + foundFtlEnumValue.name + " is value " + foundFtlEnumValue.value.ToString() + "\r\n```"
                     };
                 }
-                if (foundItem is FtlVar)
+                if (foundItem is FtlVar foundFtlVar)
                 {
-                    var foundFtlVar = (FtlVar)foundItem;
                     myMarkupContent = new MarkupContent
                     {
                         Kind = MarkupKind.Markdown,

@@ -18,9 +18,9 @@ class StaticLanguageDescripitionSynchronisationHelper
 
         string apiPath = ExtensionClientConfig.ExtensionPath + Path.DirectorySeparatorChar + "Server" + Path.DirectorySeparatorChar + "api";
 
-        string apicontent = System.IO.File.ReadAllText(apiPath+ Path.DirectorySeparatorChar + "default.api");
+        string defaultApi = System.IO.File.ReadAllText(apiPath+ Path.DirectorySeparatorChar + "default.api");
 
-        string apicontent2 = System.IO.File.ReadAllText(apiPath + Path.DirectorySeparatorChar + "robotics.api");
+        string roboticsApi = System.IO.File.ReadAllText(apiPath + Path.DirectorySeparatorChar + "robotics.api");
 
         // init resulting unit tree
         List<FtlTree> tree = new List<FtlTree>();
@@ -28,16 +28,16 @@ class StaticLanguageDescripitionSynchronisationHelper
         // build tree object for unit
         lib.getTypesAndFunctions(callhandler.impl_errorLoggingCallback, new api[]
             {
-                new api { api_filename = "default.api", api_source = apicontent+"\n", has_var_global_allowed = true},
-                new api { api_filename = "robotics.api", api_source = apicontent2+"\n", has_var_global_allowed = true},
+                new api { api_filename = "default.api", api_source = defaultApi+"\n", has_var_global_allowed = true},
+                new api { api_filename = "robotics.api", api_source = roboticsApi+"\n", has_var_global_allowed = true},
             }, new Allocator_HGlobal(), tree
             );
 
         // test wrapper functions for parsing errors 
-        foreach (FTLSingleLog loggi in callhandler.myLogs)
+        foreach (FTLSingleLog singleLog in callhandler.myLogs)
         {
             // Parse errors are only logged; names from files that parsed are still used.
-            _logger.LogError("\nError with API file " + loggi.errorFile + ":\n" + loggi.errorMessage + "Line: " + loggi.errorLine + ", Column: " + loggi.errorColumn);
+            _logger.LogError("\nError with API file " + singleLog.errorFile + ":\n" + singleLog.errorMessage + "Line: " + singleLog.errorLine + ", Column: " + singleLog.errorColumn);
         }
 
         string functionRegexExpression = "(";
@@ -70,8 +70,8 @@ class StaticLanguageDescripitionSynchronisationHelper
 
             // Enums are added to the shared list on every run, so calling this twice adds them
             // again.
-            if (type is FtlEnum)
-                SharedDataHandler.getInstance().CurrentEnumList.Add((FtlEnum) type);
+            if (type is FtlEnum ftlEnum)
+                SharedDataHandler.getInstance().CurrentEnumList.Add(ftlEnum);
         }
 
         // Descending order places a name ahead of any shorter name it begins with (for example
@@ -99,31 +99,31 @@ class StaticLanguageDescripitionSynchronisationHelper
         classRegexExpression = classRegexExpression.TrimEnd('|') + ")";
         methodRegexExpression = methodRegexExpression.TrimEnd('|') + ")";
 
-        string functionsPath2 = ExtensionClientConfig.ExtensionPath + Path.DirectorySeparatorChar + "syntaxes" + Path.DirectorySeparatorChar + "ftlTokens.json";
+        string tokensPath = ExtensionClientConfig.ExtensionPath + Path.DirectorySeparatorChar + "syntaxes" + Path.DirectorySeparatorChar + "ftlTokens.json";
 
-        dynamic jObject = JsonConvert.DeserializeObject(System.IO.File.ReadAllText(functionsPath2));
+        dynamic tokens = JsonConvert.DeserializeObject(System.IO.File.ReadAllText(tokensPath));
 
-        string functionsPath = ExtensionClientConfig.ExtensionPath + Path.DirectorySeparatorChar + "syntaxes" + Path.DirectorySeparatorChar + "ftl.tmLanguage.json";
+        string grammarPath = ExtensionClientConfig.ExtensionPath + Path.DirectorySeparatorChar + "syntaxes" + Path.DirectorySeparatorChar + "ftl.tmLanguage.json";
 
-        dynamic jObi = JsonConvert.DeserializeObject(System.IO.File.ReadAllText(functionsPath));
+        dynamic grammar = JsonConvert.DeserializeObject(System.IO.File.ReadAllText(grammarPath));
 
         // The lookarounds keep a name from matching inside a longer identifier, and (?i) makes
         // highlighting ignore case.
-        jObi["repository"]["function"]["patterns"][0]["match"] = "(?<![\\w\\d])(?i)" + functionRegexExpression + "(?![\\w\\d])";
+        grammar["repository"]["function"]["patterns"][0]["match"] = "(?<![\\w\\d])(?i)" + functionRegexExpression + "(?![\\w\\d])";
 
-        jObi["repository"]["class"]["patterns"][0]["match"] = "(?<![\\w\\d])(?i)" + classRegexExpression + "(?![\\w\\d])";
+        grammar["repository"]["class"]["patterns"][0]["match"] = "(?<![\\w\\d])(?i)" + classRegexExpression + "(?![\\w\\d])";
 
-        jObi["repository"]["method"]["patterns"][0]["match"] = "(?<![\\w\\d])(?i)" + methodRegexExpression + "(?![\\w\\d])";
+        grammar["repository"]["method"]["patterns"][0]["match"] = "(?<![\\w\\d])(?i)" + methodRegexExpression + "(?![\\w\\d])";
 
         // The token file keeps the bare alternation groups, without the boundary and case options
         // added to the grammar.
-        jObject["class"] = classRegexExpression;
-        jObject["function"] = functionRegexExpression;
-        jObject["method"] = methodRegexExpression;
+        tokens["class"] = classRegexExpression;
+        tokens["function"] = functionRegexExpression;
+        tokens["method"] = methodRegexExpression;
 
         // Both files are overwritten in place under the extension folder, so the new patterns
         // apply only once the editor reloads the grammar.
-        System.IO.File.WriteAllText(functionsPath2, JsonConvert.SerializeObject(jObject, Formatting.Indented));
-        System.IO.File.WriteAllText(functionsPath, JsonConvert.SerializeObject(jObi, Formatting.Indented));
+        System.IO.File.WriteAllText(tokensPath, JsonConvert.SerializeObject(tokens, Formatting.Indented));
+        System.IO.File.WriteAllText(grammarPath, JsonConvert.SerializeObject(grammar, Formatting.Indented));
     }
 }

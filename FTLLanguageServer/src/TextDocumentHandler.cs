@@ -52,7 +52,6 @@ namespace FTLLanguageServer
         public override Task<Unit> Handle(DidChangeTextDocumentParams request, CancellationToken cancellationToken)
         {
             string? fileText = request.ContentChanges.FirstOrDefault()?.Text;
-            string projectName = request.TextDocument.Uri.Path.Substring(1).Replace("/", "\\");
             string currentDocumentPath =
                 FileUriConverter.convertDocumentPath(request.TextDocument.Uri.Path.Substring(1));
             getDiagnostics(currentDocumentPath, fileText);
@@ -124,10 +123,9 @@ namespace FTLLanguageServer
             }
             else
             {
-                FTLFileClass b = new FTLFileClass(documentPath, "");
                 // A file that no longer exists on disk is dropped from the store entirely, and its
                 // markers are cleared on its own.
-                SourceVault.Remove(documentPath, out b);
+                SourceVault.Remove(documentPath, out _);
                 _logger.LogWarning("Clear Diagonsis of : " + documentPath);
                 _facade.TextDocument.PublishDiagnostics(new PublishDiagnosticsParams
                 {
@@ -306,13 +304,12 @@ namespace FTLLanguageServer
                 });
             }
 
-            string ftlApiFile = parentDir;
             //load API
 
             string apiSource = "";
-            if (sourceVault.ContainsKey(ftlApiFile + Path.DirectorySeparatorChar + "ftl.api") && !isOldKindProject)
+            if (sourceVault.ContainsKey(parentDir + Path.DirectorySeparatorChar + "ftl.api") && !isOldKindProject)
             {
-                apiSource = sourceVault[ftlApiFile + Path.DirectorySeparatorChar + "ftl.api"]
+                apiSource = sourceVault[parentDir + Path.DirectorySeparatorChar + "ftl.api"]
                     .SourceCode;
             }
             else if (sourceVault.ContainsKey(currentFile.ParentDirectory + "ftl.api") &
@@ -339,7 +336,6 @@ namespace FTLLanguageServer
             // Errors are not returned by the validator. They arrive through the callback and are
             // collected in callbacks.myLogs, which is read once validation has finished.
             var wrapper = new Implementation_Wrapper();
-            var errorlog = new ErrorLog();
             var callbacks = new FTLCallbackHandler(_logger);
 
             _logger.LogWarning("API: " + apiSource);
@@ -383,10 +379,6 @@ namespace FTLLanguageServer
                 if (currentFile.ParentDirectory.Contains(".tt") &&
                     singleError.filetype == CSharpWrapperZalleviaTeachLanguage.filetype.FILETYPE_PROGRAM_STMTS)
                 {
-                    var diriro = new DirectoryInfo(currentFile.ParentDirectory);
-                    // This reassigns parentDir. It is harmless here only because parentDir is no
-                    // longer used for lookups after validation.
-                    parentDir = diriro.Parent.FullName;
                     newUri = new Uri(FileUriConverter.convertDocumentPath(parentDir + Path.DirectorySeparatorChar + singleError.errorFile));
                 }
                 else
