@@ -526,13 +526,13 @@ namespace CSharpWrapperZalleviaTeachLanguage
             FtlClass rootClass = astclass;
             // The stack pops the root first, so base fields come before derived fields in the
             // struct.
-            Stack<FtlClass> classInheritence = new Stack<FtlClass>();
-            classInheritence.Push(astclass);
+            Stack<FtlClass> classInheritance = new Stack<FtlClass>();
+            classInheritance.Push(astclass);
 
             while(rootClass.baseclass != null) {
                 rootClass = rootClass.baseclass;
                 if(rootClass != null) {
-                    classInheritence.Push(rootClass);
+                    classInheritance.Push(rootClass);
                 }
             }
             
@@ -541,14 +541,14 @@ namespace CSharpWrapperZalleviaTeachLanguage
             // the loop below adds only this class's own fields.
             if (astclass.baseclass != null && this.development_True) {
                 classDut += "EXTENDS " + astclass.baseclass.name + "_CLASS_ : STRUCT" + lineBreak;
-                classInheritence = new Stack<FtlClass>(new[] { astclass });
+                classInheritance = new Stack<FtlClass>(new[] { astclass });
             } else {
                 classDut += ": STRUCT" + lineBreak;
                 classDut += "    CLASSID_ : " + rootClass.name + "_CLASSID_;" + lineBreak;
             }
 
             /* emit your own fields and your inherits own fields */
-            foreach (FtlClass entry in classInheritence) {
+            foreach (FtlClass entry in classInheritance) {
                 for (int i = 0; i < entry.own_fields.Count; i++) {
                     classDut += "    (* +" + entry.own_fields[i].offset.ToString() + " *)" + lineBreak;
                     classDut += "    " + entry.own_fields[i].name + " : " + getCODESYSTypeSpec(entry.own_fields[i].type) + ";" + lineBreak;
@@ -569,8 +569,8 @@ namespace CSharpWrapperZalleviaTeachLanguage
 
             // className and noInitName are crossed on purpose: the alias is named after the class,
             // and the raw struct gets the _CLASS_ suffix.
-            classStructsTuple classStrcut = new classStructsTuple { className = astclass.name, classDut = classAliasDut, noInitName = className, noInitDut = classDut };
-            return classStrcut;
+            classStructsTuple classStructs = new classStructsTuple { className = astclass.name, classDut = classAliasDut, noInitName = className, noInitDut = classDut };
+            return classStructs;
         }
 
         private signatureTuple getCodesysMethod(FtlMethod method) {

@@ -40,7 +40,7 @@ namespace FTLLanguageServer
         {
             _logger = logger;
             _facade = facade;
-            StaticLanguageDescripitionSynchronisationHelper.syncStaticLanguageDescription(_logger);
+            StaticLanguageDescriptionSynchronisationHelper.syncStaticLanguageDescription(_logger);
         }
 
         /// <summary>

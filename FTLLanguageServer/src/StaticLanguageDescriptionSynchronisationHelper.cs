@@ -8,7 +8,7 @@ using CSharpWrapperZalleviaTeachLanguage;
 
 namespace FTLLanguageServer;
 
-class StaticLanguageDescripitionSynchronisationHelper
+class StaticLanguageDescriptionSynchronisationHelper
 {
     public static void syncStaticLanguageDescription(ILogger _logger)
     {
